@@ -26,9 +26,10 @@ internal sealed class LauncherAccountClient : IDisposable
     }
     /// <summary>
     /// Redirects are not followed, so a 3xx reply counts as a failure in Send; the cookie container
-    /// holds the portal session between calls.
+    /// holds the portal session between calls. LAUNCHER_ACCOUNT_SERVICE may name a loopback
+    /// origin instead of the official one; the constructor below refuses any other.
     /// </summary>
-    internal LauncherAccountClient() : this(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new(), UseCookies = true }, new(OfficialOrigin)) { }
+    internal LauncherAccountClient() : this(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new(), UseCookies = true }, new(Environment.GetEnvironmentVariable("LAUNCHER_ACCOUNT_SERVICE") is { Length: > 0 } origin ? origin : OfficialOrigin)) { }
     internal LauncherAccountClient(HttpMessageHandler handler, Uri origin)
     {
         // Only the official origin or a loopback address is accepted.
@@ -101,12 +102,17 @@ internal sealed class LauncherAccountClient : IDisposable
         await Refresh(token);
         await Json("/register", new { account, password, confirmPassword, email }, token);
     }
-    internal async Task Logout(CancellationToken token)
+    internal async Task Logout(CancellationToken token = default)
     {
         // Local state is cleared even if the logout request fails.
         try { await Json("/logout", new { }, token); }
         finally { Session = default; csrf = ""; ClearLogin(); }
     }
+    // PENDING (issue 4)
+    internal Task<bool> RegisterWithSessionLock(string account, string password, CancellationToken token) => throw new NotImplementedException();
+    internal Task ReleaseSessionLock() => throw new NotImplementedException();
+    internal Task<string> RequestRegistrationCode(string account, string password, string email, CancellationToken token) => throw new NotImplementedException();
+    internal Task VerifyRegistration(string account, string password, string code, CancellationToken token) => throw new NotImplementedException();
     internal void WriteGameLogin(Stream pipe, bool second)
     {
         if (!CanLaunch) throw new InvalidOperationException("Sign in before launching this account.");
@@ -139,4 +145,4 @@ internal sealed class LauncherAccountClient : IDisposable
     public void Dispose()
     { Session = default; csrf = ""; ClearLogin(); http.Dispose(); }
 }
-sealed class AccountServiceException(int status, string message) : Exception(message) { internal int Status { get; } = status; }
+sealed class AccountServiceException(int status, string message) : Exception(message) { internal int Status { get; } = status; internal bool Hidden => false; internal string Code => ""; }

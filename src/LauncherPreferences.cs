@@ -10,6 +10,9 @@ internal sealed class LauncherPreferences
     internal readonly string PathName;
     readonly string original;
 
+    // Values written since the file was read, saved together by Save().
+    readonly Dictionary<(string Section, string Key), string> edits = new();
+
     internal LauncherPreferences(string path)
     {
         PathName = path;
@@ -154,6 +157,32 @@ internal sealed class LauncherPreferences
         }
         // Output always uses CRLF, with trailing blank lines dropped and one final line break.
         return string.Join("\r\n", lines).TrimEnd() + "\r\n";
+    }
+
+    internal void Write(string section, string key, int value) =>
+        edits[(section, key)] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    internal void Write(string section, string key, string value) =>
+        edits[(section, key)] = value;
+
+    /// <summary>
+    /// The renderer is stored as its normalized mode, the window mode as 3 for fullscreen and 0
+    /// for windowed, and the monitor by its index.
+    /// </summary>
+    internal void WriteGraphics(string renderer, bool fullscreen, int monitor)
+    {
+        Write("Graphics", "Renderer", LauncherGraphics.Normalize(renderer));
+        Write("Graphics", "Window Mode", fullscreen ? 3 : 0);
+        Write("Graphics", "Monitor", monitor);
+    }
+
+    /// <summary>
+    /// Saving is refused while a game window is open, since the game writes this file too.
+    /// </summary>
+    internal void Save()
+    {
+        RequireClosed();
+        Save(edits);
     }
 
     internal void Save(

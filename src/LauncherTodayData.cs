@@ -8,15 +8,6 @@ using System.Text.Json;
 /// Parsing is pure and strict: any missing or out-of-range field is ignored and
 /// the affected section stays hidden, never a guess.
 /// </summary>
-internal sealed record TodayWar(int Event, DateTimeOffset Next, DateTimeOffset End, bool Active);
-internal sealed record TodaySeals(int Winner, int Humans, int Devils, DateTimeOffset At); //  winner: 0 human, 10 devil, -1 tie
-internal sealed record TodayBoost(int World, decimal Fraction, DateTimeOffset Ends);
-internal sealed record TodaySnapshot(
-    TodayWar[] Wars, int? Humans, int? Devils, int? BonusHumans, int? BonusDevils,
-    TodaySeals? Seals, TodayBoost[] Boosts, bool? Online, DateTimeOffset Now);
-internal sealed record SomaClock(
-    int Year, int Month, int Day, string Season, string Next, DateTimeOffset Turns);
-
 internal static class LauncherTodayData
 {
     // War series names; an event number is the index here plus one.

@@ -173,7 +173,7 @@ internal static partial class Program
                     MessageBox.Show(dialog, PreflightSummary(chosen), words["graphics_test"], MessageBoxButtons.OK, chosen.Status == "verified" ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
                 };
                 var wide = Toggle("wide", saved.Flag("Setting", "Wide View", false));
-                var resolution = Choice("resolution", ResolutionOptions(wide.Checked), saved.Number("Setting", "Resolution", 0, 0, 3));
+                var resolution = Choice("resolution", ResolutionOptions(wide.Checked), saved.Number("Setting", "Screen", 0, 0, 8) % 5);
                 wide.CheckedChanged += (_, _) =>
                 {
                     var old = resolution.SelectedIndex;
@@ -221,12 +221,12 @@ internal static partial class Program
                     saved.Write("Setting", "GraphicMode", 0);
                     // Wide resolutions are stored offset by 5, so wide index 1 is written as 6.
                     saved.Write("Setting", "Screen", wide.Checked ? resolution.SelectedIndex + 5 : resolution.SelectedIndex);
-                    saved.Write("Setting", "Wide View", wide.Checked ? 1 : 0);
-                    saved.Write("Setting", "Fullscreen", fullscreen.Checked ? 1 : 0);
+                    saved.Write("Setting", "Wide View", IniFlag(wide.Checked));
+                    saved.Write("Setting", "Fullscreen", IniFlag(fullscreen.Checked));
                     saved.Write("Setting", "FPS Limit", fps.SelectedIndex >= 0 && fps.SelectedIndex < rates.Length ? rates[fps.SelectedIndex] : 60);
-                    saved.Write("Setting", "VSync", vsync.Checked ? 1 : 0);
+                    saved.Write("Setting", "VSync", IniFlag(vsync.Checked));
                     saved.Write("Performance", "Detail Level", detail.SelectedIndex);
-                    saved.Write("Performance", "Night Atmosphere", atmosphere.Checked ? 1 : 0);
+                    saved.Write("Performance", "Night Atmosphere", IniFlag(atmosphere.Checked));
                     // Reverses the load scaling: 100 × 30 = 3000.
                     saved.Write("Setting", "Sound Volume", sound.Value * 30);
                     // Divides by at least 100 so the stored value never exceeds 99.

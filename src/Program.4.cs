@@ -27,7 +27,7 @@ static partial class Program
         /// <summary>
         /// true gives 16:9 sizes and false gives 4:3 sizes, e.g. 1280/720 and 800/600.
         /// </summary>
-        internal static string[] ResolutionLabels(bool w) => w
+        internal static string[] ResolutionOptions(bool w) => w
             ? ["1280 × 720", "1600 × 900", "1920 × 1080", "2560 × 1440"]
             : ["800 × 600", "1200 × 900", "1600 × 1200", "2400 × 1800"];
         internal static string IniFlag(bool value) => value ? "true" : "false";
@@ -316,7 +316,7 @@ static partial class Program
                         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }
                         if (final is null)
                         {
-                            message.Text = words["registration_resolved"];
+                            message.Text = words["register_uncertain"];
                             await Task.Delay(1500, lifetime.Token);
                             if (!IsDisposed && !lifetime.IsCancellationRequested) ShowAuthentication(false);
                             return;
@@ -328,7 +328,7 @@ static partial class Program
                         // A signed-in account that is not allowed is logged out straight away, so
                         // its session is not kept.
                         if (!accountAllowed(api.AccountName))
-                        { await api.Logout(); message.Text = words["account_mismatch"]; return; }
+                        { await api.Logout(); message.Text = words["other_account"]; return; }
                         message.Text = words["signed_in"];
                         await Task.Delay(500, lifetime.Token);
                         // With keepSession, the lock is released and the caller keeps using this
@@ -344,7 +344,7 @@ static partial class Program
                     }
                     // Reached after registration is verified, or after a sign-in that returned
                     // false.
-                    message.Text = register ? words["verification_sent"] : words["signin_failed"];
+                    message.Text = register ? words["registered"] : words["signin_failed"];
                 }
                 catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }
                 catch (AccountServiceException error) { message.Text = AccountText.Error(words, error); }

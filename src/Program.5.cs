@@ -12,7 +12,7 @@ internal static partial class Program
 {
     internal sealed partial class AccountWindow : Form
     {
-        private async Task Search()
+        private async Task LoadStatistics()
         {
             if (character.Length == 0 || IsDisposed)
             {
@@ -106,7 +106,7 @@ internal static partial class Program
                 if (exception is AccountServiceException rejected && rejected.Status == 401
                     && !token.IsCancellationRequested && !IsDisposed)
                 {
-                    ShowAuthentication(signedIn: false);
+                    ShowAuthentication(register: false);
                     message.Text = words["session_expired"];
                     return;
                 }

@@ -48,3 +48,22 @@ internal sealed record TodaySnapshot(
         || (WotwHuman is not null && WotwDevil is not null)
         || (SealsHuman is not null && SealsDevil is not null);
 }
+
+/// <summary>
+/// The signed-in player's card: account name, characters with portraits, and open event votes.
+/// Votes is null when the votes could not be read.
+/// </summary>
+internal sealed record YouContent(
+    string Account,
+    YouCard[] Cards,
+    YouVotes? Votes);
+
+internal sealed record YouCard(
+    string Name,
+    string Detail,
+    System.Drawing.Image? Portrait);
+
+internal sealed record YouVotes(
+    int Voted,
+    int Open,
+    DateTimeOffset Closes);
