@@ -232,7 +232,16 @@ internal static partial class Program
                     // Divides by at least 100 so the stored value never exceeds 99.
                     saved.Write("Setting", "Music Volume", (int)Math.Round(music.Value * 99.0 / Math.Max(100, music.Maximum)));
                     saved.Write("Interface", "Transparency Percent", Math.Min(60, transparency.Value));
-                    saved.Save();
+                    // A failure here never reaches the catch around ShowDialog: the dialog's message
+                    // loop hands a click's exception to the application instead. The launcher's own
+                    // games count as open even where their process is named after a runtime (Mono).
+                    try { if (GameRunning(0) || GameRunning(1)) throw new IOException("A game window is open."); saved.Save(); }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    {
+                        Diagnostic($"Settings save: {ex.GetType().Name}");
+                        MessageBox.Show(dialog, words["save_error"], words["settings"]);
+                        return;
+                    }
                     systemFont = new Font("Tahoma", 10.5f);
                     ApplyFont(this);
                     ApplyMusicVolume();
