@@ -110,7 +110,7 @@ sealed class Window : Form
     {
         Text = "Myth of Soma-Reborn (stand-in) · window " + (second ? 2 : 1);
         ClientSize = new Size(560, 380);
-        var view = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+        var view = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, TabStop = false };
         view.Text = File.Exists(settings) ? File.ReadAllText(settings) : "(no settings file yet)";
         Controls.AddRange([view, new Label { Dock = DockStyle.Top, Height = 44, Text = "Renderer: " + renderer + "\r\nSettings: " + settings }, signIn]);
         // The launcher writes one JSON line and closes the input; an empty input means no sign-in.
