@@ -55,6 +55,7 @@ internal static partial class Program
         /// </summary>
         RendererCapability GetRendererCapability() => rendererChoices[0];
 
+        // An approval is only noted in the log: each Status comes from the comparison alone.
         void ApproveRenderer(string mode) => Diagnostic("Renderer approved: " + mode);
 
         RendererCapability[] RendererOptions() => rendererChoices;

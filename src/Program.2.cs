@@ -253,8 +253,6 @@ static internal partial class Program
       tabs.Enabled = !busy;
       // SelectedIndex is -1 when nothing is selected.
       tabs.Selected = Math.Max(0, profile.SelectedIndex);
-      // Labels and open dots change without a new selection, so the tabs are redrawn here.
-      tabs.Invalidate();
       bool downloading = busy && updating;
       steps.Visible = downloading;
       foot.Visible = !downloading;
