@@ -54,6 +54,7 @@ internal static partial class Program
         long lastCheck;
         readonly CancellationTokenSource infoCancellation = new();
         CancellationTokenSource? cancellation;
+        Exception? lastError;
         LauncherInstallationInfo.Snapshot? installation;
         readonly LauncherAccountClient[] accounts = [new(), new()];
         readonly string[] runningAccounts = ["", ""];
@@ -132,6 +133,12 @@ internal static partial class Program
             {
                 words.Language = LauncherText.Codes[Math.Max(0, language.SelectedIndex)];
                 SaveLanguage();
+                // An idle status line is shown again in the new language.
+                if (!busy && (ready || failed))
+                {
+                    status.Text = words[failed ? "error" : "ready"];
+                    foot.Text = lastError is null ? "" : ErrorHint(lastError);
+                }
                 ApplyLanguage();
             };
             profile.Items.AddRange([words["window1"], words["window2"]]);
@@ -253,6 +260,7 @@ internal static partial class Program
             if (!busy && ready && status.Text.Length == 0) status.Text = words["ready"];
             ShowInstallationInfo();
             ApplyPolish();
+            tabs.Invalidate();
             LayoutLauncher();
         }
 
@@ -279,7 +287,7 @@ internal static partial class Program
         async Task Start(bool repairFiles)
         {
             if (busy) return;
-            busy = true; updating = true; failed = false; ready = false; readyNote = false;
+            busy = true; updating = true; failed = false; ready = false; readyNote = false; lastError = null;
             cancellation?.Dispose();
             cancellation = new CancellationTokenSource();
             var token = cancellation.Token;
@@ -310,6 +318,7 @@ internal static partial class Program
             {
                 Diagnostic("Update: " + error.GetType().Name + ": " + error.Message);
                 failed = true;
+                lastError = error;
                 status.Text = error is OperationCanceledException ? words["cancelled"] : words["error"];
                 foot.Text = ErrorHint(error);
             }

@@ -27,6 +27,7 @@ public class LauncherTests
         Assert.Equal("Foro", Ui.Find<Button>(window, "forum").Text);
         Ui.Find<ComboBox>(window, "language").SelectedIndex = 0;
         Assert.Equal("PLAY", play.Text);
+        Assert.Equal("Ready to play", Ui.Find<Label>(window, "status").Text);
         Assert.Equal("en", File.ReadAllText(Path.Combine(root, "launcher-language.txt")));
     }
 
