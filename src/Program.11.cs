@@ -137,13 +137,16 @@ internal static partial class Program
         if (!int.TryParse(Need(o, "parent"), out var parent))
             throw new ArgumentException("Invalid --parent.");
         var helper = Environment.ProcessPath!;
-        var owner = JsonSerializer.Deserialize<MoveHelperOwner>(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(helper)!, ".owner.json")));
+        MoveHelperOwner? owner = null;
+        try { owner = JsonSerializer.Deserialize<MoveHelperOwner>(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(helper)!, ".owner.json"))); }
+        catch (Exception error) when (error is IOException or JsonException) { }
         if (owner is null || owner.Version != 1 || owner.Sha256 != HashFile(helper))
             throw new ArgumentException("This move helper was not prepared by the launcher.");
         try
         {
+            // Polled: under Mono, WaitForExit returns at once for a process this one did not start.
             using var launcher = Process.GetProcessById(parent);
-            launcher.WaitForExit();
+            while (!launcher.HasExited) Thread.Sleep(100);
         }
         catch (ArgumentException)
         {
@@ -233,9 +236,9 @@ internal static partial class Program
             var release = File.ReadAllText(Path.Combine(root, "active.txt")).Trim();
             CheckRelease(release);
             var folder = Path.Combine(root, "versions", release);
-            var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllBytes(Path.Combine(folder, ManifestName)), Json)
+            var files = JsonSerializer.Deserialize<Manifest>(File.ReadAllBytes(Path.Combine(folder, ManifestName)), Json)?.Files
                 ?? throw new InvalidDataException("Missing manifest.");
-            foreach (var item in manifest.Files)
+            foreach (var item in files)
             {
                 CheckPath(item.Path);
                 var file = Path.Combine(folder, item.Path);
