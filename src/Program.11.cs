@@ -47,8 +47,13 @@ internal static partial class Program
             if (args.Length == 0)
                 args = ["launch", "--install-root", Path.GetDirectoryName(Environment.ProcessPath)!];
             var o = Options(args.Skip(1).ToArray());
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
+            // Only the window commands set up WinForms: under Mono that needs an X display, which
+            // the uninstall step may not have.
+            if (args[0] is "launch" or "relocate-helper")
+            {
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+            }
             switch (args[0])
             {
                 case "launch":

@@ -49,18 +49,28 @@ public class MoveTests
         Assert.Equal((2, source, destination), (receipt.Version, receipt.Source, receipt.Destination));
     }
 
+    // Runs a copy of the launcher exe as its own process, as an uninstaller or MoveGame starts it.
+    static (int Code, string Output, string Error) Run(string exe, string arguments, bool display)
+    {
+        var start = new ProcessStartInfo("mono", $"\"{exe}\" {arguments}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        if (!display) start.EnvironmentVariables.Remove("DISPLAY");
+        using var process = Process.Start(start)!;
+        try
+        {
+            Assert.True(process.WaitForExit(30000));
+            return (process.ExitCode, process.StandardOutput.ReadToEnd().Trim(), process.StandardError.ReadToEnd().Trim());
+        }
+        finally { if (!process.HasExited) process.Kill(); }
+    }
+
     [Fact]
     public void UninstallStepActsOnlyOnAFolderAMoveLeftThere()
     {
         var root = Ui.Folder();
         var receipt = Path.Combine(root, LauncherRelocation.ReceiptName);
         File.WriteAllBytes(receipt, JsonSerializer.SerializeToUtf8Bytes(new LauncherRelocation.Receipt(2, "m", "/old", "/elsewhere")));
-        var output = new StringWriter();
-        var before = Console.Out;
-        Console.SetOut(output);
-        try { Assert.Equal(0, Program.Main(["remove-moved-shortcuts", "--install-root", root])); }
-        finally { Console.SetOut(before); }
-        Assert.Equal("0 shortcuts removed.", output.ToString().Trim());
+        // An uninstaller may run it without a screen.
+        Assert.Equal((0, "0 shortcuts removed.", ""), Run(typeof(Program).Assembly.Location, $"remove-moved-shortcuts --install-root \"{root}\"", false));
         // A receipt naming this folder reaches the shortcut service (WScript.Shell), which Mono
         // does not have.
         File.WriteAllBytes(receipt, JsonSerializer.SerializeToUtf8Bytes(new LauncherRelocation.Receipt(2, "m", "/old", root)));
@@ -79,15 +89,10 @@ public class MoveTests
         if (version is int number)
             File.WriteAllBytes(Path.Combine(folder, ".owner.json"), JsonSerializer.SerializeToUtf8Bytes(new { Version = number, Sha256 = ownHash ? Hash(helper) : new string('0', 64) }));
         // The copy runs alone in its folder, as MoveGame starts it.
-        using var process = Process.Start(new ProcessStartInfo("mono", $"\"{helper}\" relocate-helper --source \"{folder}/from\" --destination \"{folder}/to\" --parent 1 --language en")
-            { UseShellExecute = false, RedirectStandardError = true })!;
-        try
-        {
-            Assert.True(process.WaitForExit(30000));
-            Assert.Equal(2, process.ExitCode);
-            Assert.Equal("This move helper was not prepared by the launcher.", process.StandardError.ReadToEnd().Trim());
-        }
-        finally { if (!process.HasExited) process.Kill(); }
+        var (code, _, error) = Run(helper, $"relocate-helper --source \"{folder}/from\" --destination \"{folder}/to\" --parent 1 --language en", true);
+        Assert.Equal(2, code);
+        // Mono's X11 set-up may print a warning first.
+        Assert.EndsWith("This move helper was not prepared by the launcher.", error);
     }
 
     [Theory]
