@@ -27,6 +27,7 @@ public class LauncherTests
         Assert.Equal("Foro", Ui.Find<Button>(window, "forum").Text);
         Ui.Find<ComboBox>(window, "language").SelectedIndex = 0;
         Assert.Equal("PLAY", play.Text);
+        Assert.Equal("Ready to play", Ui.Find<Label>(window, "status").Text);
         Assert.Equal("en", File.ReadAllText(Path.Combine(root, "launcher-language.txt")));
     }
 
@@ -45,7 +46,8 @@ public class LauncherTests
         Assert.True(Ui.Find<Button>(window, "play").Enabled);
         Assert.StartsWith("Could not reach the update server", Ui.Find<Label>(window, "foot").Text);
         retry.PerformClick();
-        Ui.Pump(() => !retry.Visible && Ui.Find<Button>(window, "play").Text == "PLAY");
+        Ui.Pump(() => !retry.Visible && Ui.Find<Button>(window, "play").Enabled);
+        Assert.Equal("PLAY", Ui.Find<Button>(window, "play").Text);
         Assert.Equal(2, runs);
     }
 
@@ -56,7 +58,7 @@ public class LauncherTests
         File.WriteAllText(Path.Combine(root, "launcher-language.txt"), "en");
         using var window = Window(root, (_, _, _) => Task.CompletedTask);
         window.Show();
-        Ui.Pump(() => Ui.Find<Button>(window, "play").Text == "PLAY");
+        Ui.Pump(() => Ui.Find<Button>(window, "play").Enabled);
         window.RefreshFolderMenu();
         var menu = (ContextMenuStrip)typeof(Program.LauncherWindow).GetField("folderMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(window)!;
         Assert.Equal(["Open game folder", "Move game folder..."], menu.Items.Cast<ToolStripItem>().Select(item => item.Text).ToArray());
