@@ -141,6 +141,6 @@ internal static partial class Program
         /// A missing or non-numeric attribute shows "—". For example, 3.14159 becomes "3.14" and
         /// 2.0 becomes "2".
         /// </summary>
-        internal static string Attribute(string key, JsonElement attributes) { return attributes.TryGetProperty(key, out var v) && v.TryGetDouble(out var d) ? d.ToString("0.##") : "—"; }
+        internal static string Attribute(string key, JsonElement attributes) { return attributes.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetDouble(out var d) ? d.ToString("0.##") : "—"; }
     }
 }

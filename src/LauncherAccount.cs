@@ -11,6 +11,9 @@ internal sealed class LauncherAccountClient : IDisposable
     internal const string OfficialOrigin = "https://launcher-portal.example";
     readonly HttpClient http; string csrf = "";
     char[] password = [];
+    // Set by RegisterWithSessionLock until ReleaseSessionLock: a session its window has not
+    // accepted yet does not count as signed in.
+    bool locked;
     internal string AccountName { get; private set; } = "";
     internal bool CanLaunch => Authenticated && password.Length != 0;
     void ClearLogin()
@@ -22,7 +25,7 @@ internal sealed class LauncherAccountClient : IDisposable
     internal JsonElement Session { get; private set; }
     internal bool Authenticated
     {
-        get { return Session.ValueKind == JsonValueKind.Object && Session.TryGetProperty("authenticated", out var v) && v.ValueKind == JsonValueKind.True; }
+        get { return !locked && Session.ValueKind == JsonValueKind.Object && Session.TryGetProperty("authenticated", out var v) && v.ValueKind == JsonValueKind.True; }
     }
     /// <summary>
     /// Redirects are not followed, so a 3xx reply counts as a failure in Send; the cookie container
@@ -66,11 +69,11 @@ internal sealed class LauncherAccountClient : IDisposable
             // A 401 means the server dropped the session, so local login state is cleared and
             // CanLaunch turns false.
             if (response.StatusCode == HttpStatusCode.Unauthorized) { Session = default; ClearLogin(); }
-            var message = "The account service is unavailable. Please try again.";
+            string? message = null, code = "";
             // The server's message is used only when it is a string of 1 to 300 characters; an
-            // unparsable body keeps the generic text.
-            try { using var error = JsonDocument.Parse(data); if (error.RootElement.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String && e.GetString() is { Length: > 0 and <= 300 } s) message = s; } catch (JsonException) { }
-            throw new AccountServiceException((int)response.StatusCode, message);
+            // unparsable body keeps the generic text and marks the cause as hidden.
+            try { using var error = JsonDocument.Parse(data); if (error.RootElement.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String && e.GetString() is { Length: > 0 and <= 300 } s) message = s; if (error.RootElement.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String) code = c.GetString()!; } catch (JsonException) { }
+            throw new AccountServiceException((int)response.StatusCode, message ?? "The account service is unavailable. Please try again.", code, message is null);
         }
         return data;
     }
@@ -97,10 +100,10 @@ internal sealed class LauncherAccountClient : IDisposable
         await Refresh(token); if (!Authenticated) throw new InvalidDataException("Sign-in did not complete.");
         AccountName = Session.GetProperty("account").GetString() ?? account; this.password = password.ToCharArray();
     }
-    internal async Task Register(string account, string password, string confirmPassword, string email, CancellationToken token)
+    internal async Task<JsonElement> Register(string account, string password, string confirmPassword, string email, CancellationToken token)
     {
         await Refresh(token);
-        await Json("/register", new { account, password, confirmPassword, email }, token);
+        return await Json("/register", new { account, password, confirmPassword, email }, token);
     }
     internal async Task Logout(CancellationToken token = default)
     {
@@ -108,11 +111,27 @@ internal sealed class LauncherAccountClient : IDisposable
         try { await Json("/logout", new { }, token); }
         finally { Session = default; csrf = ""; ClearLogin(); }
     }
-    // PENDING (issue 4)
-    internal Task<bool> RegisterWithSessionLock(string account, string password, CancellationToken token) => throw new NotImplementedException();
-    internal Task ReleaseSessionLock() => throw new NotImplementedException();
-    internal Task<string> RequestRegistrationCode(string account, string password, string email, CancellationToken token) => throw new NotImplementedException();
-    internal Task VerifyRegistration(string account, string password, string code, CancellationToken token) => throw new NotImplementedException();
+    /// <summary>
+    /// Signs in and holds the new session locked, so the launcher neither shows nor launches it
+    /// before the window that signed it in has accepted the account (ReleaseSessionLock). A
+    /// sign-in the service left incomplete gives false.
+    /// </summary>
+    internal async Task<bool> RegisterWithSessionLock(string account, string password, CancellationToken token)
+    {
+        locked = false;
+        try { await Login(account, password, token); }
+        catch (InvalidDataException) { return false; }
+        locked = true;
+        return true;
+    }
+    internal Task ReleaseSessionLock() { locked = false; return Task.CompletedTask; }
+    /// <summary>
+    /// A valid registration is answered with a one-time code; VerifyRegistration sends it back to
+    /// create the account. The window has already compared the two passwords.
+    /// </summary>
+    internal async Task<string> RequestRegistrationCode(string account, string password, string email, CancellationToken token)
+        => (await Register(account, password, password, email, token)).GetProperty("code").GetString() ?? throw new InvalidDataException("Missing registration code.");
+    internal Task VerifyRegistration(string account, string password, string code, CancellationToken token) => Json("/register/verify", new { account, password, code }, token);
     internal void WriteGameLogin(Stream pipe, bool second)
     {
         if (!CanLaunch) throw new InvalidOperationException("Sign in before launching this account.");
@@ -145,4 +164,8 @@ internal sealed class LauncherAccountClient : IDisposable
     public void Dispose()
     { Session = default; csrf = ""; ClearLogin(); http.Dispose(); }
 }
-sealed class AccountServiceException(int status, string message) : Exception(message) { internal int Status { get; } = status; internal bool Hidden => false; internal string Code => ""; }
+/// <summary>
+/// Code is the service's error code ("" when it gave none); Hidden means the reply did not say
+/// what went wrong, so the request may still have taken effect.
+/// </summary>
+sealed class AccountServiceException(int status, string message, string code = "", bool hidden = false) : Exception(message) { internal int Status { get; } = status; internal bool Hidden { get; } = hidden; internal string Code { get; } = code; }

@@ -227,6 +227,9 @@ sealed class LauncherText
         ["vote_none"] = ["You have not voted for this event week.", "이 이벤트 주간에 아직 투표하지 않았습니다.", "Aún no has votado para esta semana.", "Você ainda não votou para esta semana."],
         ["vote_yours"] = ["Your saved vote:", "저장된 내 투표:", "Tu voto guardado:", "Seu voto salvo:"]
         ,["signin"] = ["Sign in", "로그인", "Iniciar sesión", "Entrar"],
+        ["signed_in"] = ["Signed in.", "로그인되었습니다.", "Sesión iniciada.", "Você entrou."],
+        ["signin_failed"] = ["Could not sign in. Check your account name and password, then try again.", "로그인하지 못했습니다. 계정 이름과 비밀번호를 확인한 뒤 다시 시도하세요.", "No se pudo iniciar sesión. Revisa el nombre de cuenta y la contraseña e inténtalo de nuevo.", "Não foi possível entrar. Verifique o nome da conta e a senha e tente novamente."],
+        ["password_mismatch"] = ["The passwords do not match.", "비밀번호가 일치하지 않습니다.", "Las contraseñas no coinciden.", "As senhas não coincidem."],
         ["account_hint"] = ["Use your existing Soma account. Your password is not saved in the launcher.", "기존 소마 계정을 사용하세요. 런처에 비밀번호를 저장하지 않습니다.", "Usa tu cuenta de Soma. El lanzador no guarda tu contraseña.", "Use sua conta do Soma. O inicializador não salva sua senha."],
         ["account_name"] = ["Account name", "계정 이름", "Nombre de cuenta", "Nome da conta"],
         ["password"] = ["Password", "비밀번호", "Contraseña", "Senha"],
