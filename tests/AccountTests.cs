@@ -146,16 +146,21 @@ public class AccountTests
         Assert.Equal(0, Field<LauncherAccountClient[]>(window, "accounts")[0].Session.GetProperty("characters").GetArrayLength());
     }
 
-    [Fact]
-    public void ARegistrationWhoseReplyHidesTheOutcomeIsReportedAsUncertain()
+    [Theory]
+    [InlineData(true, 502, "register_uncertain")]
+    [InlineData(false, 0, "service_error")]
+    public void AHiddenOrUnreachableReplyIsNotShownAsARefusal(bool register, int status, string shown)
     {
-        using var client = new LauncherAccountClient(new Replies(request => request.Method == HttpMethod.Get ? (200, "{\"csrf\":\"t\",\"authenticated\":false}") : (502, "<html>Bad gateway</html>")), new Uri("http://127.0.0.1:9/"));
-        using var dialog = new Program.AccountWindow(English, true, client, keepSession: true);
+        // The session read succeeds; the request then gets a reply without an error text, or no
+        // reply at all (status 0).
+        using var client = new LauncherAccountClient(new Replies(request => request.Method == HttpMethod.Get ? (200, "{\"csrf\":\"t\",\"authenticated\":false}") : status == 0 ? throw new HttpRequestException("refused") : (status, "<html>Bad gateway</html>")), new Uri("http://127.0.0.1:9/"));
+        using var dialog = new Program.AccountWindow(English, register, client, keepSession: true);
         dialog.Show();
-        Ui.Pump(() => dialog.Controls.OfType<TextBox>().Count() == 4);
-        foreach (var (box, value) in dialog.Controls.OfType<TextBox>().Zip(["newhero", "sunrise99", "sunrise99", "hero@example.test"], (box, value) => (box, value))) box.Text = value;
+        string[] values = register ? ["newhero", "sunrise99", "sunrise99", "hero@example.test"] : ["aria", "rosewood1"];
+        Ui.Pump(() => dialog.Controls.OfType<TextBox>().Count() == values.Length);
+        foreach (var (box, value) in dialog.Controls.OfType<TextBox>().Zip(values, (box, value) => (box, value))) box.Text = value;
         ((Button)dialog.AcceptButton).PerformClick();
-        Ui.Pump(() => Shows(dialog, English["register_uncertain"]));
+        Ui.Pump(() => Shows(dialog, English[shown]));
     }
 
     [Fact]
