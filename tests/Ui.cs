@@ -6,6 +6,14 @@ using System.Diagnostics;
 /// </summary>
 internal static class Ui
 {
+    // No test reaches the official services: unless a test names its own, both point at a closed
+    // loopback port.
+    static Ui()
+    {
+        Environment.SetEnvironmentVariable("LAUNCHER_ACCOUNT_SERVICE", Environment.GetEnvironmentVariable("LAUNCHER_ACCOUNT_SERVICE") ?? "http://127.0.0.1:9");
+        Environment.SetEnvironmentVariable("LAUNCHER_FEED", Environment.GetEnvironmentVariable("LAUNCHER_FEED") ?? "http://127.0.0.1:9/channel.json");
+    }
+
     internal static void Pump(Func<bool> until, int milliseconds = 15000)
     {
         if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
