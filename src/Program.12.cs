@@ -33,8 +33,8 @@ internal static partial class Program
         readonly Dictionary<string, Button> links = new();
         readonly ContextMenuStrip folderMenu = new() { Name = "folderMenu" };
         readonly ToolTip installationHint = new();
-        // fx paints about 30 frames a second; recheck looks for a newer release every 15 minutes.
-        readonly System.Windows.Forms.Timer fx = new() { Interval = 33 }, recheck = new() { Interval = 900_000 };
+        // fx paints about 30 frames a second; recheck looks for a newer release every minute.
+        readonly System.Windows.Forms.Timer fx = new() { Interval = 33 }, recheck = new() { Interval = 60_000 };
         readonly System.Windows.Forms.Timer todayRefresh = new() { Interval = 120_000 }, todayClock = new() { Interval = 1000 };
         readonly System.Windows.Forms.Timer gameTimer = new() { Interval = 1000 };
         readonly Ember[] embers = new Ember[26];

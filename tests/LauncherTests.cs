@@ -45,7 +45,7 @@ public class LauncherTests
         Assert.True(Ui.Find<Button>(window, "play").Enabled);
         Assert.StartsWith("Could not reach the update server", Ui.Find<Label>(window, "foot").Text);
         retry.PerformClick();
-        Ui.Pump(() => !retry.Visible && Ui.Find<Button>(window, "play").Text == "PLAY");
+        Ui.Pump(() => runs == 2 && !retry.Visible && Ui.Find<Button>(window, "play").Text == "PLAY");
         Assert.Equal(2, runs);
     }
 
@@ -56,7 +56,7 @@ public class LauncherTests
         File.WriteAllText(Path.Combine(root, "launcher-language.txt"), "en");
         using var window = Window(root, (_, _, _) => Task.CompletedTask);
         window.Show();
-        Ui.Pump(() => Ui.Find<Button>(window, "play").Text == "PLAY");
+        Ui.Pump(() => Ui.Find<Button>(window, "play").Enabled);
         window.RefreshFolderMenu();
         var menu = (ContextMenuStrip)typeof(Program.LauncherWindow).GetField("folderMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(window)!;
         Assert.Equal(["Open game folder", "Move game folder..."], menu.Items.Cast<ToolStripItem>().Select(item => item.Text).ToArray());
