@@ -222,8 +222,10 @@ internal static partial class Program
     /// </summary>
     private static void Space(string folder, long need)
     {
-        var full = Path.GetFullPath(folder);
-        var drive = DriveInfo.GetDrives().Where(d => full.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase)).OrderByDescending(d => d.Name.Length).First();
+        // The drive is the longest mount point the folder lies in.
+        var full = Path.GetFullPath(folder) + Path.DirectorySeparatorChar;
+        var drive = DriveInfo.GetDrives().Where(d => full.StartsWith(d.Name.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(d => d.Name.Length).First();
         if (drive.AvailableFreeSpace < need + (64L << 20))
             throw new InstallSpaceException("Not enough free space: the update needs " + LauncherInstallationInfo.FormatBytes(need + (64L << 20) - drive.AvailableFreeSpace) + " more on " + drive.Name + ".");
     }
