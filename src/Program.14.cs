@@ -200,8 +200,11 @@ internal static partial class Program
                     part.AppendData(buffer, 0, n);
                     whole.AppendData(buffer, 0, n);
                     await output.WriteAsync(buffer, 0, n, token);
+                    long before = done;
                     done += n;
-                    progress($"Downloading update · {done >> 20} / {total} MB", 5 + (int)(done * 81 / artifact.Bytes));
+                    // Progress is told only when the whole MB or the percent moves on.
+                    if (before >> 20 != done >> 20 || before * 81 / artifact.Bytes != done * 81 / artifact.Bytes)
+                        progress($"Downloading update · {done >> 20} / {total} MB", 5 + (int)(done * 81 / artifact.Bytes));
                 }
                 if (read != chunk.Bytes || Convert.ToHexString(part.GetHashAndReset()).ToLowerInvariant() != chunk.Sha256)
                     throw new InvalidDataException("Update chunk failed verification.");
