@@ -64,7 +64,7 @@ internal static partial class Program
             active ?? "", false, active != null && active != channel.Release);
         if (repair) journal.Save(repairJournal);
 
-        (OnlineArtifact, Item[])? patch = null;
+        OnlineArtifact? patch = null;
         if (active != null && active != channel.Release && installed != null && channel.FromReleases.Contains(active))
             patch = await ChoosePatch(http, feed, channel, envelope, present, o, token);
         Diagnostic("Update to " + channel.Release + (patch == null ? ": full package" : ": patch from " + active));
@@ -73,7 +73,7 @@ internal static partial class Program
         if (patch is { } chosen)
             try
             {
-                await Install(http, feed, o, root, journal, chosen.Item1, folder, keep, true, progress, token);
+                await Install(http, feed, o, root, journal, chosen, folder, keep, true, progress, token);
                 return;
             }
             catch (MissingReusableFileException error)
@@ -88,10 +88,10 @@ internal static partial class Program
     /// The channel's patch when every file its signed reuse list names is present, else the first
     /// patch of the channel's patch set whose reused files are all present.
     /// </summary>
-    private static async Task<(OnlineArtifact, Item[])?> ChoosePatch(HttpClient http, Uri feed, OnlineChannel channel, byte[] envelope, Item[] present, Dictionary<string, string> o, CancellationToken token)
+    private static async Task<OnlineArtifact?> ChoosePatch(HttpClient http, Uri feed, OnlineChannel channel, byte[] envelope, Item[] present, Dictionary<string, string> o, CancellationToken token)
     {
         if (await TryPatchInfo(http, feed, channel, o, token) is { } info && HasReusableFiles(present, info))
-            return (channel.Patch, info.Reuse);
+            return channel.Patch;
         try
         {
             var sha = Convert.ToHexString(SHA256.HashData(envelope)).ToLowerInvariant();
@@ -102,7 +102,7 @@ internal static partial class Program
                 if (choice is { Artifact: not null, Reuse: not null } && HasFiles(present, choice.Reuse))
                 {
                     ValidateArtifact(choice.Artifact, feed);
-                    return (choice.Artifact, choice.Reuse);
+                    return choice.Artifact;
                 }
         }
         catch (Exception error) when (error is HttpRequestException or InvalidDataException or JsonException && !token.IsCancellationRequested)
