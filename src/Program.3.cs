@@ -249,7 +249,7 @@ internal static partial class Program
                     dialog.DialogResult = DialogResult.OK;
                 };
                 dialog.ResumeLayout(true);
-                dialog.ShowDialog(this);
+                if (dialog.ShowDialog(this) == DialogResult.OK) status.Text = words["saved"];
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

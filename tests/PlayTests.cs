@@ -179,6 +179,7 @@ public class PlayTests : IDisposable
             profile.SelectedIndex = slot;
             Drive(settings.PerformClick, dialog => dialog.Name == "LauncherSettings" && Do(() => { Write(dialog, values[slot]); Click(dialog, "save"); }));
             Assert.Equal(slot == 0, !File.Exists(LauncherPreferences.ProfilePath(true)));
+            Assert.Equal("Settings saved", Ui.Find<Label>(window, "status").Text);
         }
         for (int slot = 0; slot < 2; slot++)
         {
