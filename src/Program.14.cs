@@ -133,7 +133,7 @@ internal static partial class Program
         if (manifest.Format != 1 || manifest.Release != journal.Release || manifest.Files == null || manifest.Payload == null)
             throw new InvalidDataException("Manifest does not match the channel.");
         // A patch built on one release applies only to that release, unless it is cumulative.
-        if (patch && !manifest.Cumulative && (manifest.BaseRelease != journal.Pointer || manifest.BaseTreeHash != HashFile(Path.Combine(from, ManifestName))))
+        if (patch && !manifest.Cumulative && (manifest.BaseRelease != journal.Pointer || manifest.BaseTreeHash != TreeHash(ReadManifest(from)?.Files ?? [])))
             throw new MissingReusableFileException("The patch is for another release.");
         Space(root, manifest.Files.Sum(item => item.Size));
         var stage = Path.Combine(root, journal.Stage);
@@ -262,6 +262,14 @@ internal static partial class Program
             return null;
         }
     }
+
+    /// <summary>
+    /// A release's tree hash, the base a patch names: the SHA-256 of its file list, a
+    /// "path size sha256" line a file in path order.
+    /// </summary>
+    private static string TreeHash(IEnumerable<Item> files) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Concat(files.OrderBy(item => item.Path, StringComparer.Ordinal)
+            .Select(item => $"{item.Path} {item.Size} {item.Sha256}\n"))))).ToLowerInvariant();
 
     private static bool Intact(string folder, Item item, bool hash)
     {

@@ -136,6 +136,17 @@ public class UpdateTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(root, "versions", "r1")));
         Assert.True(Took(taken));
         Assert.Equal(taken == "full", Took("full"));
+        if (situation != "patch") return;
+        // A release installed by a patch takes the next patch alone.
+        Publish("r3", 44, "three");
+        lock (server.Served) server.Served.Clear();
+        Update();
+        Assert.True(Took("patch"));
+        Assert.False(Took("full"));
+        var files = Path.Combine(dir, "files-r3");
+        Assert.Equal(Directory.GetFiles(files, "*", SearchOption.AllDirectories).Select(file => (file.Substring(files.Length), File.ReadAllText(file))),
+            Directory.GetFiles(Path.Combine(root, "versions", "r3"), "*", SearchOption.AllDirectories).Where(file => !Path.GetFileName(file).StartsWith("manifest."))
+                .Select(file => (file.Substring(Path.Combine(root, "versions", "r3").Length), File.ReadAllText(file))));
     }
 
     [Fact]
