@@ -84,7 +84,7 @@ internal static class LauncherMoveIntegration
         var move = JsonSerializer.Deserialize<LauncherRelocation.Receipt>(File.ReadAllBytes(movePath));
         if (move is null || move.Version != 2 || !Same(move.Destination, root)) return 0;
         var removed = 0;
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell") ??
+        dynamic shell = Activator.CreateInstance((OperatingSystem.IsWindows() ? Type.GetTypeFromProgID("WScript.Shell") : typeof(ShellStandIn.Shell)) ??
                                                  throw new IOException("Shortcut service unavailable."))!;
         try
         {
@@ -98,7 +98,7 @@ internal static class LauncherMoveIntegration
                 }
                 finally
                 {
-                    Marshal.FinalReleaseComObject(link);
+                    if (Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link);
                 }
 
                 // Targets without a fully qualified path, such as empty ones, are never deleted.
@@ -116,7 +116,7 @@ internal static class LauncherMoveIntegration
         }
         finally
         {
-            Marshal.FinalReleaseComObject(shell);
+            if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
         }
     }
 
@@ -162,7 +162,8 @@ internal static class LauncherMoveIntegration
 
             var shortcutDirectories = test?.ShortcutDirectories ?? ShortcutDirectories();
             var changes = new List<LinkChange>();
-            var shellType = Type.GetTypeFromProgID("WScript.Shell") ?? throw new IOException("Shortcut service unavailable.");
+            var shellType = (OperatingSystem.IsWindows() ? Type.GetTypeFromProgID("WScript.Shell") : typeof(ShellStandIn.Shell)) ??
+                            throw new IOException("Shortcut service unavailable.");
             dynamic shell = Activator.CreateInstance(shellType)!;
             var targetLauncher = Path.Combine(destination, "MoS2Release.exe");
             try
@@ -201,13 +202,13 @@ internal static class LauncherMoveIntegration
                     }
                     finally
                     {
-                        Marshal.FinalReleaseComObject(shortcut);
+                        if (Marshal.IsComObject(shortcut)) Marshal.FinalReleaseComObject(shortcut);
                     }
                 }
             }
             finally
             {
-                Marshal.FinalReleaseComObject(shell);
+                if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
             }
 
             // If no shortcut already leads to the launcher, one is created. Numbered names such as
@@ -367,7 +368,7 @@ internal static class LauncherMoveIntegration
                             // The shortcut is recorded in finally, so a Save that wrote the file
                             // and then threw is still rolled back. The hash is of the bytes as
                             // written.
-                            Marshal.FinalReleaseComObject(shortcut);
+                            if (Marshal.IsComObject(shortcut)) Marshal.FinalReleaseComObject(shortcut);
                             if (File.Exists(change.Path))
                                 writtenLinks.Add((change, Hash(change.Path)));
                         }
@@ -383,13 +384,13 @@ internal static class LauncherMoveIntegration
                         }
                         finally
                         {
-                            Marshal.FinalReleaseComObject(check);
+                            if (Marshal.IsComObject(check)) Marshal.FinalReleaseComObject(check);
                         }
                     }
                 }
                 finally
                 {
-                    Marshal.FinalReleaseComObject(shell);
+                    if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
                 }
 
                 return rollback;

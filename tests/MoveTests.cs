@@ -50,10 +50,11 @@ public class MoveTests
     }
 
     // Runs a copy of the launcher exe as its own process, as an uninstaller or MoveGame starts it.
-    static (int Code, string Output, string Error) Run(string exe, string arguments, bool display)
+    static (int Code, string Output, string Error) Run(string exe, string arguments, bool display, string? home = null)
     {
         var start = new ProcessStartInfo("mono", $"\"{exe}\" {arguments}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         if (!display) start.EnvironmentVariables.Remove("DISPLAY");
+        if (home != null) start.EnvironmentVariables["HOME"] = home;
         using var process = Process.Start(start)!;
         try
         {
@@ -68,13 +69,19 @@ public class MoveTests
     {
         var root = Ui.Folder();
         var receipt = Path.Combine(root, LauncherRelocation.ReceiptName);
+        // The user's desktop (Mono's ~/Desktop) holds a shortcut into the folder and one to a
+        // program elsewhere, in the shell stand-in's format.
+        var home = Ui.Folder();
+        var desktop = Path.Combine(home, "Desktop");
+        Directory.CreateDirectory(desktop);
+        File.WriteAllText(Path.Combine(desktop, "Soma.lnk"), $"TargetPath={root}/MoS2Release.exe\nArguments=launch");
+        File.WriteAllText(Path.Combine(desktop, "Editor.lnk"), "TargetPath=/usr/bin/editor");
         File.WriteAllBytes(receipt, JsonSerializer.SerializeToUtf8Bytes(new LauncherRelocation.Receipt(2, "m", "/old", "/elsewhere")));
         // An uninstaller may run it without a screen.
-        Assert.Equal((0, "0 shortcuts removed.", ""), Run(typeof(Program).Assembly.Location, $"remove-moved-shortcuts --install-root \"{root}\"", false));
-        // A receipt naming this folder reaches the shortcut service (WScript.Shell), which Mono
-        // does not have.
+        Assert.Equal((0, "0 shortcuts removed.", ""), Run(typeof(Program).Assembly.Location, $"remove-moved-shortcuts --install-root \"{root}\"", false, home));
         File.WriteAllBytes(receipt, JsonSerializer.SerializeToUtf8Bytes(new LauncherRelocation.Receipt(2, "m", "/old", root)));
-        Assert.Throws<NotImplementedException>(() => Program.Main(["remove-moved-shortcuts", "--install-root", root]));
+        Assert.Equal((0, "1 shortcuts removed.", ""), Run(typeof(Program).Assembly.Location, $"remove-moved-shortcuts --install-root \"{root}\"", false, home));
+        Assert.Equal(["Editor.lnk"], Directory.GetFiles(desktop).Select(Path.GetFileName));
     }
 
     [Theory]
@@ -121,6 +128,38 @@ public class MoveTests
         Assert.Equal(state == "not empty" ? ["keep.txt"] : [], Directory.Exists(destination) ? Directory.GetFileSystemEntries(destination).Select(Path.GetFileName) : []);
         Assert.Equal(Hash(typeof(Program).Assembly.Location), Hash(Path.Combine(source, "MoS2Release.exe")));
         Assert.Equal(state == "damaged file" ? "world!" : "world", File.ReadAllText(Path.Combine(source, "versions", "r1", "data", "world.pck")));
+    }
+
+    [Fact]
+    public void MoveRegistersTheNewFolderAndRepointsItsShortcuts()
+    {
+        var source = Installed();
+        var destination = Path.Combine(Ui.Folder(), "moved");
+        // The registration stand-in the launcher carries, writing the test's own key.
+        var helper = Path.Combine(Ui.Folder(), "MoveRegistration.exe");
+        using (var resource = typeof(Program).Assembly.GetManifestResourceStream("SomaMoveRegistration")!)
+        using (var output = File.Create(helper)) resource.CopyTo(output);
+        var key = @"Software\SomaMoveTests\" + Guid.NewGuid().ToString("N");
+        Environment.SetEnvironmentVariable("SOMA_REGISTRATION_KEY", key);
+        using var hive = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32);
+        using (var registration = hive.CreateSubKey(key)) registration.SetValue("InstallLocation", source);
+        var shortcuts = Ui.Folder();
+        File.WriteAllText(Path.Combine(shortcuts, "Soma.lnk"), $"TargetPath={source}/MoS2.exe\nArguments=--windowed");
+        try
+        {
+            Move(source, destination, () => LauncherMoveIntegration.Activate(source, destination, new(key, helper, [shortcuts])));
+            var shortcut = File.ReadAllLines(Path.Combine(shortcuts, "Soma.lnk"));
+            Assert.Contains($"TargetPath={destination}/MoS2Release.exe", shortcut);
+            Assert.Contains($"Arguments=launch --install-root \"{destination}\"", shortcut);
+            using var registration = hive.OpenSubKey(key)!;
+            Assert.Equal(destination + "/", registration.GetValue("InstallLocation"));
+            Assert.Equal($"\"{destination}/unins000.exe\"", registration.GetValue("UninstallString"));
+        }
+        finally
+        {
+            hive.DeleteSubKeyTree(key, false);
+            Environment.SetEnvironmentVariable("SOMA_REGISTRATION_KEY", null);
+        }
     }
 
     [Fact]

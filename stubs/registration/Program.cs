@@ -2,7 +2,8 @@
 // SomaMoveRegistration resource when the game folder moves), not the real thing. Given
 // /DIR=<folder> (and /LOG=<file>; /VERYSILENT, /SUPPRESSMSGBOXES and /NORESTART change nothing
 // here), it writes the uninstall registration for that folder under HKCU, 32-bit view, and puts
-// its uninstaller entry, unins000.exe, into the folder.
+// its uninstaller entry, unins000.exe, into the folder. SOMA_REGISTRATION_KEY names another key
+// for a test's own registration.
 using Microsoft.Win32;
 
 internal static class MoveRegistration
@@ -27,12 +28,12 @@ internal static class MoveRegistration
         File.Copy(typeof(MoveRegistration).Assembly.Location, uninstaller, true);
         Log("Wrote " + uninstaller);
         using var root = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32);
-        using var key = root.CreateSubKey(AppKey);
+        using var key = root.CreateSubKey(Environment.GetEnvironmentVariable("SOMA_REGISTRATION_KEY") ?? AppKey);
         // An installer keeps InstallLocation with a trailing separator and the app path without.
         key.SetValue("InstallLocation", dir + Path.DirectorySeparatorChar);
         key.SetValue("Inno Setup: App Path", dir);
         key.SetValue("UninstallString", "\"" + uninstaller + "\"");
-        Log("Registered " + dir + " under HKCU\\" + AppKey);
+        Log("Registered " + dir + " under " + key.Name);
         return 0;
     }
 }
