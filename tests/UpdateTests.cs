@@ -143,10 +143,11 @@ public class UpdateTests : IDisposable
         Update();
         Assert.True(Took("patch"));
         Assert.False(Took("full"));
-        var files = Path.Combine(dir, "files-r3");
-        Assert.Equal(Directory.GetFiles(files, "*", SearchOption.AllDirectories).Select(file => (file.Substring(files.Length), File.ReadAllText(file))),
-            Directory.GetFiles(Path.Combine(root, "versions", "r3"), "*", SearchOption.AllDirectories).Where(file => !Path.GetFileName(file).StartsWith("manifest."))
-                .Select(file => (file.Substring(Path.Combine(root, "versions", "r3").Length), File.ReadAllText(file))));
+        // A folder's files in path order, without the installed manifest and its signature.
+        static IEnumerable<(string, string)> Files(string folder) => Directory.GetFiles(folder, "*", SearchOption.AllDirectories)
+            .Where(file => !Path.GetFileName(file).StartsWith("manifest.")).OrderBy(file => file, StringComparer.Ordinal)
+            .Select(file => (file.Substring(folder.Length), File.ReadAllText(file)));
+        Assert.Equal(Files(Path.Combine(dir, "files-r3")), Files(Path.Combine(root, "versions", "r3")));
     }
 
     [Fact]
