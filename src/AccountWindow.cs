@@ -26,7 +26,7 @@ internal static partial class Program
                 logout.Enabled = false;
                 // Logout failures are ignored, and the window closes either way.
                 try { await api.Logout(lifetime.Token); }
-                catch (Exception ex) when (ex is AccountServiceException or HttpRequestException or OperationCanceledException)
+                catch (Exception ex) when (ServiceFailure(ex))
                 {
                 }
                 Close();

@@ -348,7 +348,7 @@ static partial class Program
                 }
                 catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }
                 catch (AccountServiceException error) { message.Text = AccountText.Error(words, error); }
-                catch (Exception error) when (error is HttpRequestException or OperationCanceledException) { message.Text = words["service_error"]; }
+                catch (Exception error) when (ServiceFailure(error)) { message.Text = words["service_error"]; }
                 finally { requestBusy = false; if (!IsDisposed && !lifetime.IsCancellationRequested) submit.Enabled = true; }
             };
             FitControls();

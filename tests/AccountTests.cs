@@ -126,6 +126,15 @@ public class AccountTests
         });
         Assert.False(accounts[1].Authenticated);
         Assert.True(accounts[0].Authenticated);
+        // A sign-out answered with a reply that is not JSON still signs out and closes the window.
+        using var client = new LauncherAccountClient(new Replies(request => (200, request.RequestUri!.AbsolutePath.EndsWith("/logout") ? "<html>Bad gateway</html>" : "{\"csrf\":\"t\",\"authenticated\":true,\"account\":\"aria\",\"characters\":[]}")), new Uri("http://127.0.0.1:9/"));
+        client.Login("aria", "rosewood1", default).GetAwaiter().GetResult();
+        using var dialog = new Program.AccountWindow(English, false, client, keepSession: true);
+        dialog.Show();
+        Ui.Pump(() => dialog.Controls.Find("signout", false).Length == 1);
+        ((Button)dialog.Controls["signout"]).PerformClick();
+        Ui.Pump(() => !dialog.Visible);
+        Assert.False(client.Authenticated);
     }
 
     [Fact]
@@ -149,10 +158,11 @@ public class AccountTests
     [Theory]
     [InlineData(true, 502, "register_uncertain")]
     [InlineData(false, 0, "service_error")]
+    [InlineData(false, 200, "service_error")]
     public void AHiddenOrUnreachableReplyIsNotShownAsARefusal(bool register, int status, string shown)
     {
-        // The session read succeeds; the request then gets a reply without an error text, or no
-        // reply at all (status 0).
+        // The session read succeeds; the request then gets a reply without an error text, a reply
+        // that is not JSON (status 200), or no reply at all (status 0).
         using var client = new LauncherAccountClient(new Replies(request => request.Method == HttpMethod.Get ? (200, "{\"csrf\":\"t\",\"authenticated\":false}") : status == 0 ? throw new HttpRequestException("refused") : (status, "<html>Bad gateway</html>")), new Uri("http://127.0.0.1:9/"));
         using var dialog = new Program.AccountWindow(English, register, client, keepSession: true);
         dialog.Show();
