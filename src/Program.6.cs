@@ -49,7 +49,7 @@ sealed partial class CalendarWindow : Form
                     + " · " + When(next.GetProperty("estimatedAt").GetDateTimeOffset());
             }
         }
-        catch (Exception error) when (error is KeyNotFoundException or InvalidOperationException or FormatException or ArgumentOutOfRangeException)
+        catch (Exception error) when (error is KeyNotFoundException or InvalidOperationException or FormatException or ArgumentOutOfRangeException or IndexOutOfRangeException)
         {
             // Drop malformed season data so later renders stop parsing it and show "unavailable".
             season = default;

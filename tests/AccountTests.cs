@@ -216,6 +216,18 @@ public class AccountTests
             Assert.True(agenda.Text == English["calendar_none"] || new[] { "Human guild", "Devil guild", "War of the Worlds", "Three War Seals" }.Any(agenda.Text.Contains), agenda.Text);
             Assert.Matches(" (GMT|BST)$", clock.Text);
         });
+        // Season data with no coming change leaves the clock unavailable, and the wars are still
+        // listed.
+        var now = DateTimeOffset.UtcNow;
+        var wars = string.Join(",", new[] { "War of the Worlds", "Human guild village war", "Devil guild village war", "Three War Seals" }
+            .Select((name, i) => $"{{\"name\":\"{name}\",\"next\":\"{now.AddHours(i + 1):O}\",\"end\":\"{now.AddHours(i + 2):O}\",\"note\":\"\"}}"));
+        using var client = new LauncherAccountClient(new Replies(request => (200, request.RequestUri!.AbsolutePath.EndsWith("/map-seasons")
+            ? $"{{\"available\":true,\"updated\":\"{now:O}\",\"calendar\":{{\"year\":1,\"month\":1,\"day\":1,\"hour\":0,\"minute\":0}},\"season\":\"Spring\",\"changes\":[]}}"
+            : "{\"wars\":[" + wars + "]}")), new Uri("http://127.0.0.1:9/"));
+        using var calendar = new Program.CalendarWindow(English, client, () => { });
+        calendar.Show();
+        Ui.Pump(() => Named<Label>(calendar, "CalendarAgenda").Text != English["calendar_events_unavailable"]);
+        Assert.Equal(English["calendar_clock_unavailable"], Named<Label>(calendar, "SomaClock").Text);
     }
 
     [Fact]
