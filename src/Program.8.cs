@@ -23,7 +23,7 @@ internal static partial class Program {
             if (snap is null || !snap.HasContent) {
                 // With no snapshot, or one not marked offline, the "unavailable" text is shown; an
                 // offline snapshot without content draws nothing.
-                if (snapshot?.Online != false)
+                if (snap?.Online != false)
                     Wrap(g, words["today_unavailable"], body, soft, m, y + 4, inner, 60);
                 return;
             }

@@ -34,7 +34,7 @@ internal sealed partial class TodayView : Control
         this.words = words;
         this.landscape = landscape;
         TabStop = false;
-        AccessibleRole = (AccessibleRole)MinimumOnlineBuild;
+        AccessibleRole = AccessibleRole.StaticText;
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
                  ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
     }
