@@ -25,7 +25,7 @@ static internal partial class Program
       SuspendLayout();
       // Layout is written in 96-DPI units and px scales them. At 144 DPI, px(860) is 1290 pixels.
       float dpi = DeviceDpi / 96f;
-      int px(float value) => (int)Math.Round((double)(value * dpi));
+      int px(float value) => (int)Math.Round(value * dpi);
       Rectangle Bounds(float x, float y, float width, float height) => new Rectangle(px(x), px(y), px(width), px(height));
       // Below 860 × 676 logical units the layout stops shrinking and the form scrolls instead.
       float width = Math.Max(860f, ClientSize.Width / dpi);
@@ -273,7 +273,7 @@ static internal partial class Program
 
     private void ShowSteps(int percent)
     {
-      // Returns step index 0–4, where 4 means every step is done.
+      // The step index is 0–4, where 4 means every step is done.
       steps.Show(new string[] { words["step_check"], words["step_download"], words["step_verify"], words["step_install"] }, percent >= 100 ? 4 : percent >= 95 ? 3 : percent >= 87 ? 2 : percent >= 5 ? 1 : 0);
     }
 
@@ -288,7 +288,7 @@ static internal partial class Program
       ShowSteps(percent);
       string rateText = rate.Text;
       long now = Environment.TickCount64;
-      if (TryDownload(text, out long done, out long total))
+      if (TryParseDownload(text, out long done, out long total))
       {
         if (samples.Count > 0)
         {
@@ -338,7 +338,7 @@ static internal partial class Program
     /// both in MB. NumberStyles.None rejects signs, decimals and group separators. A total of zero
     /// or done above total counts as no match.
     /// </summary>
-    static private bool TryDownload(string text, out long done, out long total)
+    static private bool TryParseDownload(string text, out long done, out long total)
     {
       done = total = 0L;
       if (!text.StartsWith("Downloading", StringComparison.Ordinal))
@@ -456,7 +456,7 @@ static internal partial class Program
       // awaited.
       if (skip || busy || IsDisposed)
         return;
-      if (GameRunning(0) || GameRunning(1))
+      if (GameRunning(WindowSlot.First) || GameRunning(WindowSlot.Second))
       {
         status.Text = words["update_close_game"];
         return;

@@ -32,10 +32,10 @@ internal static partial class Program
     /// <summary>
     /// The window slots: the first and the second game window.
     /// </summary>
-    internal static class GraphicsMode
+    internal static class WindowSlot
     {
-        internal const int Normal = 0;
-        internal const int Potato = 1;
+        internal const int First = 0;
+        internal const int Second = 1;
     }
 
     [STAThread]

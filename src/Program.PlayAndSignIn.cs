@@ -81,7 +81,7 @@ static partial class Program
                 {
                     // An update is never installed while either game slot is running. The user is
                     // asked to close the game first.
-                    if (GameRunning(0) || GameRunning(1))
+                    if (GameRunning(WindowSlot.First) || GameRunning(WindowSlot.Second))
                     {
                         ApplyLanguage();
                         status.Text = words["update_close_game"];

@@ -23,7 +23,7 @@ internal static partial class Program
                 var ember = embers[index];
                 var box = EmberBox(ember, width, height);
                 if (!box.IntersectsWith(clip)) continue;
-                // Fades in as Y rises from 0.4 to 0.1 and fades out between 1.02 and 0.94. At Y =
+                // Fades in between 1.02 and 0.94 and fades out as Y rises from 0.4 to 0.1. At Y =
                 // 0.25, life = 0.5; at Y = 1.0, life = 0.25. New embers start at Y 1.0 to 1.04, so
                 // they appear gradually.
                 float life = Math.Clamp((ember.Y - 0.1f) / 0.3f, 0f, 1f) * Math.Clamp((1.02f - ember.Y) / 0.08f, 0f, 1f);
@@ -107,7 +107,7 @@ internal static partial class Program
                 play.Phase = (play.Phase + delta * 0.55f) % 1f;
                 play.Invalidate();
             }
-            bool running = GameRunning(GraphicsMode.Normal) || GameRunning(GraphicsMode.Potato);
+            bool running = GameRunning(WindowSlot.First) || GameRunning(WindowSlot.Second);
             if (running)
             {
                 // While the game runs, the embers are cleared once with a full repaint and then no
@@ -147,8 +147,8 @@ internal static partial class Program
         {
             try
             {
-                var adapter = profile.SelectedIndex == 1;
-                var saved = preferences(adapter);
+                var second = profile.SelectedIndex == 1;
+                var saved = preferences(second);
                 using var dialog = Dialog($"{words["settings"]} · {profile.Text}", 590, 674);
                 dialog.Name = "LauncherSettings";
                 dialog.Controls.Add(LabelAt(words["profile_help"], 24, 18, 542, 35, 10f, Gold));
@@ -235,7 +235,7 @@ internal static partial class Program
                     // A failure here never reaches the catch around ShowDialog: the dialog's message
                     // loop hands a click's exception to the application instead. The launcher's own
                     // games count as open even where their process is named after a runtime (Mono).
-                    try { if (GameRunning(0) || GameRunning(1)) throw new IOException("A game window is open."); saved.Save(); }
+                    try { if (GameRunning(WindowSlot.First) || GameRunning(WindowSlot.Second)) throw new IOException("A game window is open."); saved.Save(); }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                     {
                         Diagnostic($"Settings save: {ex.GetType().Name}");
