@@ -93,7 +93,7 @@ internal static class LauncherNewsData
         // Build must be 41 to 1,000,000 inclusive. Whole yields null for fractions or values
         // outside Int32, so those fail here too.
         if (format != 1
-            || build is not >= 41 or > 1_000_000
+            || build is not >= Program.MinimumOnlineBuild or > 1_000_000
             || issued is null
             || notes is null
             || !notes.ContainsKey("en"))
@@ -108,7 +108,7 @@ internal static class LauncherNewsData
             throw new InvalidDataException(
                 "Launcher news has an invalid date.");
         }
-        return new(build!.Value, issued.Value, notes);
+        return new(build.Value, issued.Value, notes);
     }
 
     static int? Whole(JsonElement value) =>

@@ -45,7 +45,7 @@ internal static class LauncherTodayData
         if (world is null && seals is null && server is null) return null;
 
         var wars = new List<TodayWar>();
-        int? humans = null, devils = null, bonusHumans = null, bonusDevils = null;
+        int? wotwHuman = null, wotwDevil = null, sealsHuman = null, sealsDevil = null;
         if (Flag(world, "available") == true)
         {
             if (Property(world, "wars") is { ValueKind: JsonValueKind.Array } array)
@@ -66,11 +66,11 @@ internal static class LauncherTodayData
                     wars.Add(new TodayWar(index + 1, next.Value, end.Value,
                         Flag(war, "active") == true && next <= now));
                 }
-            humans = Whole(world, "humanPercent", 0, 100);
-            devils = Whole(world, "devilPercent", 0, 100);
-            var bonus = Property(world, "sealHandicap");
-            bonusHumans = Whole(bonus, "humanPercent", 0, 100);
-            bonusDevils = Whole(bonus, "devilPercent", 0, 100);
+            wotwHuman = Whole(world, "humanPercent", 0, 100);
+            wotwDevil = Whole(world, "devilPercent", 0, 100);
+            var sealHandicap = Property(world, "sealHandicap");
+            sealsHuman = Whole(sealHandicap, "humanPercent", 0, 100);
+            sealsDevil = Whole(sealHandicap, "devilPercent", 0, 100);
         }
 
         TodaySeals? latestSeals = null;
@@ -92,22 +92,22 @@ internal static class LauncherTodayData
             if (Property(seals, "activeBoosts") is { ValueKind: JsonValueKind.Array } active)
                 foreach (var boost in active.EnumerateArray().Take(4))
                 {
-                    var enemy = Whole(boost, "world", 0, 10);
+                    var side = Whole(boost, "world", 0, 10);
                     var ends = Time(boost, "endsAt");
                     // Only worlds 0 and 10 are accepted, one boost per world with the first kept;
                     // the boost must end within 8 days and its fraction must be above 0 and at
                     // most 1.
-                    if (enemy is (0 or 10) && ends is not null && ends > now
-                        && ends <= now.AddDays(8) && !boosts.Any(b => b.World == enemy)
+                    if (side is (0 or 10) && ends is not null && ends > now
+                        && ends <= now.AddDays(8) && !boosts.Any(b => b.World == side)
                         && Property(boost, "percentagePoints") is { ValueKind: JsonValueKind.Number } p
                         && p.TryGetDecimal(out var fraction) && fraction > 0 && fraction <= 1)
-                        boosts.Add(new TodayBoost(enemy.Value, fraction, ends.Value));
+                        boosts.Add(new TodayBoost(side.Value, fraction, ends.Value));
                 }
         }
 
         // Wars are sorted by start time and boosts by world, so world 0 comes before 10.
-        return new TodaySnapshot([.. wars.OrderBy(w => w.Next)], humans, devils,
-            bonusHumans, bonusDevils, latestSeals, [.. boosts.OrderBy(b => b.World)],
+        return new TodaySnapshot([.. wars.OrderBy(w => w.Next)], wotwHuman, wotwDevil,
+            sealsHuman, sealsDevil, latestSeals, [.. boosts.OrderBy(b => b.World)],
             Flag(server, "online"), now);
     }
 

@@ -88,7 +88,7 @@ internal static partial class Program {
                         war.Active ? Color.FromArgb(24, 16, 14) : paper,
                         chipBox, StringAlignment.Center);
                     // Live rows have no date; whenWidth stays 0 and the name gets that space.
-                    string when = war.Active ? "" : war.Next.ToLocalTime().ToString("ddd d MMM · HH:mm", Culture)!;
+                    string when = war.Active ? "" : war.Next.ToLocalTime().ToString("ddd d MMM · HH:mm", Culture);
                     float whenWidth = war.Active ? 0
                         : g.MeasureString(when, small).Width + 6;
                     float labelRight = chipBox.X - 8;

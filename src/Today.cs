@@ -95,10 +95,10 @@ internal sealed partial class TodayView : Control
         {
             foreach (var war in snapshot.Wars)
                 parts.Add(EventName(war.Event) + ": " + (war.Active ? words["live_now"] : war.Next.ToLocalTime().ToString("ddd d MMM HH:mm", Culture)));
-            if (snapshot.WotwHuman is { } w3 && snapshot.WotwDevil is { } w3d)
-                parts.Add($"{EventName(3)}: {words["human"]} {w3}%, {words["devil"]} {w3d}%");
-            if (snapshot.SealsHuman is { } erC && snapshot.SealsDevil is { } erCd)
-                parts.Add($"{EventName(4)}: {words["human"]} {erC}%, {words["devil"]} {erCd}%");
+            if (snapshot.WotwHuman is { } wotwHuman && snapshot.WotwDevil is { } wotwDevil)
+                parts.Add($"{EventName(3)}: {words["human"]} {wotwHuman}%, {words["devil"]} {wotwDevil}%");
+            if (snapshot.SealsHuman is { } sealsHuman && snapshot.SealsDevil is { } sealsDevil)
+                parts.Add($"{EventName(4)}: {words["human"]} {sealsHuman}%, {words["devil"]} {sealsDevil}%");
             if (snapshot.Last is { } last) parts.Add($"{Result(last)}: {last.Human:N0} – {last.Devil:N0}");
         }
         if (clock is not null) parts.Add(SomaDate(clock));
@@ -256,8 +256,8 @@ internal sealed partial class TodayView : Control
             var area = new RectangleF(x, y, tabWidth, 26);
             // Six units taller so the underline at y + 29 is inside the hit area.
             var hot = new RectangleF(area.X * dpi, area.Y * dpi, area.Width * dpi, (area.Height + 6) * dpi);
-            var focused = hot.Contains(pointer);
-            Write(g, papers[index], serif, index == page ? LauncherWindow.Gold : (focused ? paper : Color.FromArgb(120, paper)),
+            var hovered = hot.Contains(pointer);
+            Write(g, papers[index], serif, index == page ? LauncherWindow.Gold : (hovered ? paper : Color.FromArgb(120, paper)),
                   area, StringAlignment.Near);
             if (index == page) using (var tick = new Pen(LauncherWindow.Gold, 2))
                 g.DrawLine(tick, x + 2, y + 29, x + tabWidth - 4, y + 29);
@@ -302,15 +302,15 @@ internal sealed partial class TodayView : Control
 
         // Only the today page receives this by ref; the other pages leave it at 24, so their notes
         // link is always drawn.
-        float before = 24;
+        float linkHeight = 24;
         if (page == 0) PaintToday(g, left, width, ref y, H, now,
-            blink, badge, strong, normal, small, paper, muted, ref before);
+            blink, badge, strong, normal, small, paper, muted, ref linkHeight);
         else if (page == 1) PaintNews(g, left, width, ref y, H, now,
             badge, strong, normal, paper, muted);
         else PaintYou(g, left, width, ref y, H, dpi, badge, strong, normal, paper, muted);
 
         // the notes door rests at the foot of the current page, where it is always in reach
-        if (before > 0)
+        if (linkHeight > 0)
         {
             string note = words["update_notes"] + "  ↗";
             float room = g.MeasureString(note, normal).Width + 6;

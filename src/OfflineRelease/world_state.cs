@@ -42,7 +42,7 @@ internal sealed record TodaySnapshot(
     bool? Online,
     DateTimeOffset Fetched)
 {
-    // no event rows, no full score and no full seal count means nothing usable arrived
+    // no war rows and no full WotW or Seals handicap pair means nothing usable arrived
     internal bool HasContent =>
         Wars.Length > 0
         || (WotwHuman is not null && WotwDevil is not null)
