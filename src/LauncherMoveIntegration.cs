@@ -78,7 +78,7 @@ internal static class LauncherMoveIntegration
     /// </summary>
     internal static int RemoveMovedShortcuts(string root, string[]? directories = null)
     {
-        var movePath = Path.Combine(root, ".game-move-receipt.json");
+        var movePath = Path.Combine(root, LauncherRelocation.ReceiptName);
         LauncherRelocation.Plain(movePath);
         if (!File.Exists(movePath) || new FileInfo(movePath).Length > 8 * 1024) return 0;
         var move = JsonSerializer.Deserialize<LauncherRelocation.Receipt>(File.ReadAllBytes(movePath));
@@ -228,7 +228,7 @@ internal static class LauncherMoveIntegration
 
             // This is a top-level snapshot taken before registration, so rollback deletes only
             // "unins*" files the helper added.
-            var preexistingWorld = Directory.GetFiles(destination).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var preexistingFiles = Directory.GetFiles(destination).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var writtenLinks = new List<(LinkChange Change, string Hash)>();
             var registrationFiles = new Dictionary<string, string>();
             var registryTouched = false;
@@ -328,7 +328,7 @@ internal static class LauncherMoveIntegration
                 }
 
                 foreach (var written in Directory.GetFiles(destination, "unins*"))
-                    if (!preexistingWorld.Contains(written))
+                    if (!preexistingFiles.Contains(written))
                         registrationFiles[written] = Hash(written);
                 // Registration counts only if both location values equal the destination and the
                 // unquoted UninstallString is an existing file under it.
@@ -401,7 +401,7 @@ internal static class LauncherMoveIntegration
                 // again here. If rollback itself throws, its move_recovery exception replaces the
                 // original one.
                 foreach (var written in Directory.GetFiles(destination, "unins*"))
-                    if (!preexistingWorld.Contains(written))
+                    if (!preexistingFiles.Contains(written))
                         registrationFiles[written] = Hash(written);
                 rollback();
                 throw;

@@ -57,7 +57,7 @@ internal static class LauncherRelocation
         source = Full(source); destination = Full(destination); ValidateDestination(source, destination);
         // preexisting makes sure the finally block only removes a destination folder this call
         // created.
-        bool preexisting = Directory.Exists(destination), activated = false, recovery = false; List<FileStream> locks = []; List<Copy> sources = []; List<string> created = [], dirs = [], validated = []; HashSet<string> createdDirs = [];
+        bool preexisting = Directory.Exists(destination), activated = false, recovery = false; List<FileStream> locks = []; List<Copy> sources = []; List<string> created = [], dirs = []; HashSet<string> createdDirs = [];
         Action? rollback = null; long total = 0; int retained = 0; string moveId = Guid.NewGuid().ToString("N");
         try
         {
@@ -90,9 +90,9 @@ internal static class LauncherRelocation
             if (di.DriveFormat.Equals("FAT32", StringComparison.OrdinalIgnoreCase) && sources.Any(c => c.Length >= uint.MaxValue)) throw new MoveException("move_large_file");
             // Checked again because the destination may have changed during enumeration.
             ValidateDestination(source, destination); Directory.CreateDirectory(destination);
-            // CreateNew fails if the files already exist. They are listed in validated so a failed
+            // CreateNew fails if the files already exist. They are listed in created so a failed
             // move deletes them.
-            foreach (string lockName in Locks) { string p = Path.Combine(destination, lockName); Plain(p); locks.Add(new FileStream(p, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None)); validated.Add(p); }
+            foreach (string lockName in Locks) { string p = Path.Combine(destination, lockName); Plain(p); locks.Add(new FileStream(p, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None)); created.Add(p); }
             foreach (string relative in dirs) createdDirs.Add(Path.Combine(destination, relative));
             foreach (Copy item in sources) for (string? p = Path.GetDirectoryName(item.Target); p != null && !Same(p, destination); p = Path.GetDirectoryName(p)) createdDirs.Add(p);
             // Shortest paths first, so parents exist before their children.
@@ -106,7 +106,7 @@ internal static class LauncherRelocation
                 {
                     // Registered before any bytes are written, so a half-written file is also
                     // removed on failure.
-                    validated.Add(item.Target); int n;
+                    created.Add(item.Target); int n;
                     // Copying fills 0–85% of progress. For example, 512 MiB done of 1 GiB gives
                     // 42. Math.Max avoids dividing by zero when every file is empty.
                     while ((n = item.Input.Read(buffer)) > 0) { token.ThrowIfCancellationRequested(); output.Write(buffer, 0, n); hasher.AppendData(buffer, 0, n); done += n; progress((int)(done * 85 / Math.Max(1L, total))); }
@@ -119,7 +119,7 @@ internal static class LauncherRelocation
                 if (new FileInfo(item.Target).Length != item.Length || Hash(item.Target) != fileHash) throw new MoveException("move_verify");
             }
             token.ThrowIfCancellationRequested(); requireClosed(); verify(destination); progress(92);
-            string receipt = Path.Combine(destination, ReceiptName); NewJson(receipt, new Receipt(2, moveId, source, destination)); validated.Add(receipt); token.ThrowIfCancellationRequested(); progress(95);
+            string receipt = Path.Combine(destination, ReceiptName); NewJson(receipt, new Receipt(2, moveId, source, destination)); created.Add(receipt); token.ThrowIfCancellationRequested(); progress(95);
             // Once activate returns, activated is true and the finally block no longer undoes the
             // copy, even if source cleanup fails later. This also applies when activate is null.
             rollback = activate?.Invoke(); activated = true;
@@ -131,12 +131,12 @@ internal static class LauncherRelocation
                 try
                 {
                     Plain(item.Source); Plain(item.Target);
-                    using FileStream sourceHash = new(item.Source, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
-                    using FileStream copyHash = new(item.Target, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    using FileStream sourceStream = new(item.Source, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
+                    using FileStream copyStream = new(item.Target, FileMode.Open, FileAccess.Read, FileShare.Read);
                     // Deletes the original only when both it and the copy still hash to the value
                     // recorded during the copy. FileShare.Delete lets File.Delete go ahead while
                     // this handle is still open.
-                    if (Convert.ToHexString(SHA256.HashData(sourceHash)) == item.Hash && Convert.ToHexString(SHA256.HashData(copyHash)) == item.Hash) File.Delete(item.Source);
+                    if (Convert.ToHexString(SHA256.HashData(sourceStream)) == item.Hash && Convert.ToHexString(SHA256.HashData(copyStream)) == item.Hash) File.Delete(item.Source);
                     else retained++;
                 }
                 catch (Exception error) when (error is IOException or UnauthorizedAccessException) { retained++; }
@@ -161,7 +161,7 @@ internal static class LauncherRelocation
             if (!activated && !recovery)
             {
                 if (rollback != null) rollback();
-                foreach (string p in ((IEnumerable<string>)validated).Reverse())
+                foreach (string p in ((IEnumerable<string>)created).Reverse())
                     try { Plain(p); if (Within(p, destination) && File.Exists(p)) File.Delete(p); } catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
                 foreach (string p in createdDirs.OrderByDescending(x => x.Length))
                     try { Plain(p); if (Directory.Exists(p) && !Directory.EnumerateFileSystemEntries(p).Any()) Directory.Delete(p, false); } catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
