@@ -11,7 +11,7 @@ internal sealed class LauncherAccountClient : IDisposable
     internal const string OfficialOrigin = "https://launcher-portal.example";
     readonly HttpClient http; string csrf = "";
     char[] password = [];
-    // Set by RegisterWithSessionLock until ReleaseSessionLock: a session its window has not
+    // Set by SignInWithSessionLock until ReleaseSessionLock: a session its window has not
     // accepted yet does not count as signed in.
     bool locked;
     internal string AccountName { get; private set; } = "";
@@ -116,7 +116,7 @@ internal sealed class LauncherAccountClient : IDisposable
     /// before the window that signed it in has accepted the account (ReleaseSessionLock). A
     /// sign-in the service left incomplete gives false.
     /// </summary>
-    internal async Task<bool> RegisterWithSessionLock(string account, string password, CancellationToken token)
+    internal async Task<bool> SignInWithSessionLock(string account, string password, CancellationToken token)
     {
         locked = false;
         try { await Login(account, password, token); }

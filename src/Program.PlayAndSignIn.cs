@@ -27,7 +27,7 @@ static partial class Program
         /// <summary>
         /// true gives 16:9 sizes and false gives 4:3 sizes, e.g. 1280/720 and 800/600.
         /// </summary>
-        internal static string[] ResolutionOptions(bool w) => w
+        internal static string[] ResolutionOptions(bool wide) => wide
             ? ["1280 × 720", "1600 × 900", "1920 × 1080", "2560 × 1440"]
             : ["800 × 600", "1200 × 900", "1600 × 1200", "2400 × 1800"];
         internal static string IniFlag(bool value) => value ? "true" : "false";
@@ -38,7 +38,7 @@ static partial class Program
             installationInfo.Text = string.Format(
                 words["installation_info"],
                 installation?.Build is { } build ? ClientText(build) : words[installation?.Installed == true ? "version_unavailable" : "not_installed"],
-                "1.0.9.0",
+                LauncherInstallationInfo.Version,
                 installation == null ? words["measuring"] : LauncherInstallationInfo.FormatBytes(installation.Bytes) + (installation.Complete ? "" : " +"));
             installationInfo.AccessibleDescription = words["folder_size_help"] + " " + root;
             installationHint.SetToolTip(installationInfo, words["folder_size_help"] + "\n" + root);
@@ -310,20 +310,20 @@ static partial class Program
                     {
                         // Returning here still runs the finally block, which re-enables submit.
                         if (password.Text != confirm!.Text) { message.Text = words["password_mismatch"]; return; }
-                        string final;
-                        try { final = await api.RequestRegistrationCode(account.Text, password.Text, email!.Text, lifetime.Token); }
-                        catch (AccountServiceException error) when (error.Hidden || error.Code == "server_error") { final = null!; }
+                        string code;
+                        try { code = await api.RequestRegistrationCode(account.Text, password.Text, email!.Text, lifetime.Token); }
+                        catch (AccountServiceException error) when (error.Hidden || error.Code == "server_error") { code = null!; }
                         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }
-                        if (final is null)
+                        if (code is null)
                         {
                             message.Text = words["register_uncertain"];
                             await Task.Delay(1500, lifetime.Token);
                             if (!IsDisposed && !lifetime.IsCancellationRequested) ShowAuthentication(false);
                             return;
                         }
-                        await api.VerifyRegistration(account.Text, password.Text, final, lifetime.Token);
+                        await api.VerifyRegistration(account.Text, password.Text, code, lifetime.Token);
                     }
-                    else if (await api.RegisterWithSessionLock(account.Text, password.Text, lifetime.Token))
+                    else if (await api.SignInWithSessionLock(account.Text, password.Text, lifetime.Token))
                     {
                         // A signed-in account that is not allowed is logged out straight away, so
                         // its session is not kept.

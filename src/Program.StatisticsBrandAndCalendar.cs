@@ -133,8 +133,8 @@ internal static partial class Program
         {
             try
             {
-                using var icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("SomaLauncherIcon");
-                return icon is null ? null : new Icon(icon);
+                using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SomaLauncherIcon");
+                return stream is null ? null : new Icon(stream);
             }
             catch (Exception exception) when (exception is ArgumentException or IOException)
             {
@@ -265,7 +265,7 @@ internal static partial class Program
             };
             var end = Spaced(g, "SOMA REBORN", mark, fill, textX, baseline, 3.2f, true);
 
-            using var crestBrush = new SolidBrush(Color.FromArgb(203, 178, 126));
+            using var crestBrush = new SolidBrush(LauncherWindow.Gold);
             // A diamond 14 units past the heading, with a 4-unit half-width, centred 13 units
             // below the text top.
             var markX = end + 14;

@@ -48,9 +48,8 @@ internal sealed record LauncherEventVote(
         // payload.
         if (root.GetProperty("timeZone").GetString() != "Europe/London")
             throw new InvalidDataException("Invalid event time zone.");
-        var array = root.GetProperty("events");
         var events = JsonSerializer.Deserialize<LauncherEventVote[]>(
-            array, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+            root.GetProperty("events"), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
             ?? Array.Empty<LauncherEventVote>();
         // Exactly four events are required, so a null result turned into an empty array is
         // rejected here too.

@@ -51,7 +51,7 @@ internal static partial class Program
 			panel.Controls.Add(Label(words["vote_leading"] + " " + When(row.ProposedStart) + "\n" + words["vote_closes"] + " " + When(row.Closes) + " · " + words["vote_total"] + " " + row.Total));
 			var choices = new FlowLayoutPanel { AutoSize = true, WrapContents = true, Dock = DockStyle.Top };
 			var hour = new ComboBox { Name = "eventHour" + row.EventId, AccessibleName = words["vote_hour"] + " · " + words["event_" + row.EventId], DropDownStyle = ComboBoxStyle.DropDownList, Width = 230 };
-			hour.Items.AddRange(Enumerable.Range(0, 24).Select(h => (object)($"{h:D2}:00 UK · {row.Hours[h]} {words["vote_count"]}")).ToArray());
+			hour.Items.AddRange(Enumerable.Range(0, 24).Select(h => $"{h:D2}:00 UK · {row.Hours[h]} {words["vote_count"]}").ToArray());
 			// A MyHour below zero means no vote yet, so the leading hour is preselected. Hours
 			// must hold 24 entries, one per list item.
 			hour.SelectedIndex = row.MyHour >= 0 ? row.MyHour : row.LeadingHour;

@@ -280,14 +280,14 @@ public class AccountTests
     {
         using var portal = Stand(out _);
         using var client = new LauncherAccountClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new(), UseCookies = true }, new Uri(portal.Origin));
-        Assert.True(client.RegisterWithSessionLock("aria", "rosewood1", default).GetAwaiter().GetResult());
+        Assert.True(client.SignInWithSessionLock("aria", "rosewood1", default).GetAwaiter().GetResult());
         Assert.Equal("aria", client.AccountName);
         Assert.False(client.Authenticated || client.CanLaunch);
         client.ReleaseSessionLock().GetAwaiter().GetResult();
         Assert.True(client.Authenticated && client.CanLaunch);
         // A sign-in the service accepts but does not complete gives false, not an exception.
         using var incomplete = new LauncherAccountClient(new Replies(_ => (200, "{\"csrf\":\"t\",\"authenticated\":false}")), new Uri("http://127.0.0.1:9/"));
-        Assert.False(incomplete.RegisterWithSessionLock("aria", "rosewood1", default).GetAwaiter().GetResult());
+        Assert.False(incomplete.SignInWithSessionLock("aria", "rosewood1", default).GetAwaiter().GetResult());
     }
 
     [Theory]
