@@ -292,8 +292,9 @@ internal static partial class Program
         }
 
         /// <summary>
-        /// The old release goes to the backup and the stage takes its place; once active.txt names
-        /// the new release the switch is committed and the backup and the old release go.
+        /// A folder already holding this release goes to the backup and the stage takes its place;
+        /// once active.txt names the new release the switch is committed and the backup goes, and
+        /// with Clean the previous release too.
         /// </summary>
         internal void Switch(string root)
         {
